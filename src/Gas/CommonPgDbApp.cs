@@ -169,7 +169,7 @@ namespace PELBETOR.Gas
                     sSQL += "   md5checksum VARCHAR(500) DEFAULT ''::character varying "
                     ;
                     sSQL += " )  ";
-                    sSQL += " WITH (oids = true); ";
+                    sSQL += " WITH (oids = false); ";
                     sSQL += "  ";
                     sSQL += CommonMethod.ToTFormat(" COMMENT ON COLUMN {0}.{1}.module ", schema, table);
                     sSQL += " IS 'Module'; ";
@@ -329,7 +329,7 @@ namespace PELBETOR.Gas
                     sSQL += "   content TEXT DEFAULT '' "
                     ;
                     sSQL += " )  ";
-                    sSQL += " WITH (oids = true); ";
+                    sSQL += " WITH (oids = false); ";
 
                     ExecuteSQL(sSQL, v_PGDatabase.AppDb);
                     boCreateTable = true;

@@ -1,0 +1,43 @@
+using PELBETOR.Gas;
+using System;
+using System.IO;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PELBETOR.Gas.Tests
+{
+    /// <summary>
+    /// The server that scripts/pg-start.sh starts (127.0.0.1, PGPORT or 5432, user postgres, trust)
+    /// </summary>
+    static class Pg
+    {
+        public static string Port => Environment.GetEnvironmentVariable("PGPORT") ?? "5432";
+
+        public static CommonPg Connect(string db) => new CommonPg("127.0.0.1", Port, "postgres", "postgres", db);
+
+        /// <summary>Drops and creates the databases, through the no-database connection</summary>
+        public static void Recreate(params string[] dbs)
+        {
+            var pg = Connect("postgres");
+            foreach (var db in dbs)
+            {
+                pg.ExecuteSQL("DROP DATABASE IF EXISTS " + db, v_PGDatabase.NoneDb);
+                pg.ExecuteSQL("CREATE DATABASE " + db, v_PGDatabase.NoneDb);
+            }
+        }
+
+        public static string NewDir()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "pelbetor-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        public static byte[] Bytes(int length, int seed)
+        {
+            var bytes = new byte[length];
+            new Random(seed).NextBytes(bytes);
+            return bytes;
+        }
+    }
+}
