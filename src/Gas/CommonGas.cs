@@ -40,41 +40,77 @@ namespace PELBETOR.Gas
                 }
             }
         }
+        /// <summary>
+        /// Gọi script với query, đọc kết quả json; lỗi thì trả null
+        /// </summary>
+        static T DownloadJson<T>(v_Gasscript vGasscript, string query) where T : class
+        {
+            try
+            {
+                var urlNow = FindUrl(vGasscript);
+                if ((urlNow ?? "") != "")
+                {
+                    var result = CommonMethod.DownloadString(urlNow + query);
+                    return CommonMethod.DeserializeJson<T>(result);
+                }
+                return null;
+            }
+            catch { return null; }
+        }
+
+        /// <summary>
+        /// Gửi json tới urlNow, đọc kết quả là file; lỗi thì trả null
+        /// </summary>
+        static EGasFile PostJson(string urlNow, object postDo)
+        {
+            try
+            {
+                if ((urlNow ?? "") != "")
+                {
+                    var json = CommonMethod.SerializeJson(postDo);
+                    var result = CommonMethod.DownloadStringByJsonPost(urlNow, json);
+                    return CommonMethod.DeserializeJson<EGasFile>(result);
+                }
+                return null;
+            }
+            catch { return null; }
+        }
+
         public static List<EGasFile> GetListFileInFolder(string nameFolder)
         {
-            return null;
+            return DownloadJson<List<EGasFile>>(v_Gasscript.GetListFileInFolder, "?folder=" + HttpUtility.UrlEncode(nameFolder));
         }
         public static EGasFile GetFileById(string id)
         {
-            return null;
+            return DownloadJson<EGasFile>(v_Gasscript.GetFileById, "?id=" + HttpUtility.UrlEncode(id));
         }
         public static List<EGasFile> GetDescriptionFolder(string nameFolder)
         {
-            return null;
+            return DownloadJson<List<EGasFile>>(v_Gasscript.GetDescriptionFolder, "?folder=" + HttpUtility.UrlEncode(nameFolder));
         }
         public static EGasFile SetDescriptionByAllFilesInFolder(string nameFolder)
         {
-            return null;
+            return DownloadJson<EGasFile>(v_Gasscript.SetDescriptionByAllFilesInFolder, "?folder=" + HttpUtility.UrlEncode(nameFolder));
         }
         public static EGasFile GetFileInFolder(string nameFile, string nameFolder)
         {
-            return null;
+            return DownloadJson<EGasFile>(v_Gasscript.GetFileInFolder, "?name=" + HttpUtility.UrlEncode(nameFile) + "&folder=" + HttpUtility.UrlEncode(nameFolder));
         }
         public static EGasFile GetFileInFolder(string nameFile, v_GasFolder vGasFolder)
         {
-            return null;
+            return GetFileInFolder(nameFile, vGasFolder.ToString());
         }
         public static List<EGasFile> GetListFolderInDrive()
         {
-            return null;
+            return DownloadJson<List<EGasFile>>(v_Gasscript.GetListFolderInDrive, "");
         }
         public static EGasFile CreateTextFileInFolder(string pathFile, string nameFile, string messCode, string contentFile)
         {
-            return null;
+            return PostJson(FindUrl(v_Gasscript.CreateTextFileInFolder), new { pathFile = pathFile, nameFile = nameFile, messCode = messCode, contentFile = contentFile });
         }
         public static EGasFile CreateTextFileInFolderByUrl(string url, string pathFile, string nameFile, string contentFile)
         {
-            return null;
+            return PostJson(url, new { pathFile = pathFile, nameFile = nameFile, contentFile = contentFile });
         }
 
         public static string Runcode_doPost(string pathFile, string nameFile, string contentFile)
@@ -96,12 +132,13 @@ namespace PELBETOR.Gas
 
         public static EGasFile UploadFileInFolder(string pathFileOnCloud, string pathFileOnLocal)
         {
-            return null;
+            return UploadFileInFolderByUrl(FindUrl(v_Gasscript.UploadFileInFolder), pathFileOnCloud, pathFileOnLocal);
         }
 
         public static EGasFile UploadFileInFolderByUrl(string url, string pathFileOnCloud, string pathFileOnLocal)
         {
-            return null;
+            if (!CommonMethod.ExistsFile(pathFileOnLocal)) return null;
+            return PostJson(url, new { pathFile = pathFileOnCloud, nameFile = CommonMethod.GetFileName(pathFileOnLocal), contentFile = Convert.ToBase64String(File.ReadAllBytes(pathFileOnLocal)) });
         }
 
         public static bool IsGasConnected { get => CommonMethod.CheckAliveUrl(FindUrl(v_Gasscript.GetLinkByMethod)); }

@@ -208,6 +208,16 @@ namespace PELBETOR.Gas
         #endregion File
 
         #region Web
+        /// <summary>
+        /// Thay https://script.google.com bằng CommonVar.UrlGas khi có cấu hình
+        /// </summary>
+        static string ToUrlGas(string url)
+        {
+            const string urlGoogleScript = "https://script.google.com";
+            if (IsEmptyOnGas(CommonVar.UrlGas) || !(url ?? "").StartsWith(urlGoogleScript)) return url;
+            return CommonVar.UrlGas.TrimEnd('/') + url.Substring(urlGoogleScript.Length);
+        }
+
         public static bool CheckIsUrl(string url)
         {
             return Uri.TryCreate(url ?? "", UriKind.Absolute, out Uri uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
@@ -218,7 +228,7 @@ namespace PELBETOR.Gas
             try
             {
                 if (!CheckIsUrl(url)) return false;
-                var request = (HttpWebRequest)WebRequest.Create(url);
+                var request = (HttpWebRequest)WebRequest.Create(ToUrlGas(url));
                 request.Timeout = 10000;
                 using (var response = (HttpWebResponse)request.GetResponse())
                 {
@@ -237,7 +247,7 @@ namespace PELBETOR.Gas
             {
                 using (var client = new WebClient() { Encoding = Encoding.UTF8 })
                 {
-                    return client.DownloadString(url);
+                    return client.DownloadString(ToUrlGas(url));
                 }
             }
             catch
@@ -253,7 +263,7 @@ namespace PELBETOR.Gas
                 using (var client = new WebClient() { Encoding = Encoding.UTF8 })
                 {
                     client.Headers[HttpRequestHeader.ContentType] = "application/json";
-                    return client.UploadString(url, "POST", json ?? "");
+                    return client.UploadString(ToUrlGas(url), "POST", json ?? "");
                 }
             }
             catch
@@ -276,7 +286,7 @@ namespace PELBETOR.Gas
                 var pathTemp = Path.GetTempFileName();
                 using (var client = new WebClient())
                 {
-                    client.DownloadFile(eGasFile.url, pathTemp);
+                    client.DownloadFile(ToUrlGas(eGasFile.url), pathTemp);
                 }
                 FileCopyToTryOverwrite(pathTemp, pathFile, 3, 1);
                 File.Delete(pathTemp);

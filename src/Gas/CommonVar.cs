@@ -1,6 +1,7 @@
 namespace PELBETOR.Gas
 {
     using System;
+    using System.Configuration;
     using System.IO;
     using System.Reflection;
 
@@ -36,6 +37,17 @@ namespace PELBETOR.Gas
         public static string VersionExeRunning
         {
             get => AssemblyExeRunning?.GetName().Version?.ToString() ?? "";
+        }
+
+        static string urlGas;
+
+        /// <summary>
+        /// Địa chỉ thay cho https://script.google.com trong các URL Gas (appSettings "UrlGas"), rỗng thì giữ nguyên
+        /// </summary>
+        public static string UrlGas
+        {
+            get => urlGas ?? (urlGas = ConfigurationManager.AppSettings["UrlGas"] ?? "");
+            set => urlGas = value;
         }
     }
 }
