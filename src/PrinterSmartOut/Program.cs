@@ -38,7 +38,7 @@ namespace PELBETOR.PrinterSmartOut
         {
             var mabvbh = "01";
 
-            var pathConfig = Path.Combine(ClsAppRun.pathDirExeRunning, "madonvi.config");
+            var pathConfig = Path.Combine(CommonVar.PathDirExeRunning, "madonvi.config");
             if (File.Exists(pathConfig))
             {
                 mabvbh = File.ReadAllText(pathConfig);

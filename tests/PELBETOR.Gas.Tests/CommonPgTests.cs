@@ -12,10 +12,7 @@ namespace PELBETOR.Gas.Tests
         {
             Assert.Equal("mật khẩu", CommonPg.Decrypt(CommonPg.Encrypt("mật khẩu")));
             var pathExe = Path.Combine(Pg.NewDir(), "App.exe");
-            File.WriteAllLines(pathExe + ".xml", new[] { "<settings>" }
-                .Concat(new[] { "Server|db.local", "Port|5433", "UserName|u1", "Password|p'1", "DataBase|Main" }
-                    .Select(x => x.Split('|')).Select(x => $"  <entry name=\"{x[0]}\">{CommonPg.Encrypt(x[1])}</entry>"))
-                .Concat(new[] { "</settings>" }));
+            Pg.WriteXml(pathExe + ".xml", "db.local", "5433", "u1", "p'1", "Main");
 
             var pg = new CommonTblExe(pathExe);
 

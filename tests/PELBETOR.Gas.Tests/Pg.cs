@@ -1,6 +1,7 @@
 using PELBETOR.Gas;
 using System;
 using System.IO;
+using System.Linq;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -25,6 +26,17 @@ namespace PELBETOR.Gas.Tests
                 pg.ExecuteSQL("CREATE DATABASE " + db, v_PGDatabase.NoneDb);
             }
         }
+
+        /// <summary>Writes the encrypted entries that CommonPg reads from a program's .xml</summary>
+        public static void WriteXml(string path, string server, string port, string user, string password, string db)
+        {
+            var entries = new[] { "Server", server, "Port", port, "UserName", user, "Password", password, "DataBase", db };
+            File.WriteAllLines(path, new[] { "<settings>" }
+                .Concat(Enumerable.Range(0, 5).Select(i => $"  <entry name=\"{entries[2 * i]}\">{CommonPg.Encrypt(entries[2 * i + 1])}</entry>"))
+                .Concat(new[] { "</settings>" }));
+        }
+
+        public static void WriteXml(string path, string db) => WriteXml(path, "127.0.0.1", Port, "postgres", "postgres", db);
 
         public static string NewDir()
         {
