@@ -83,6 +83,8 @@ namespace PELBETOR.Gas.Tests
             app.ResetVertionModule(null);
             Assert.Equal("0", app.GetString("SELECT count(*) FROM public.module", v_PGDatabase.AppDb));
             app.ExecuteSQL("INSERT INTO public.module(name, run, noid) VALUES ('old.dll', 'PrinterSmartOut.exe', 0);", v_PGDatabase.AppDb);
+            // without the main exe's file version, its stored assembly gives it
+            app.ExecuteSQL("UPDATE public.module_buffer SET content = regexp_replace(content, '\"version_file\":\"[^\"]*\"', '\"version_file\":\"\"', 'g');", v_PGDatabase.AppDb);
 
             app.ResetVertionModule(new List<string> { "B.TXT" });
 
