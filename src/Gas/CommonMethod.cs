@@ -149,7 +149,7 @@ namespace PELBETOR.Gas
         /// </summary>
         public static bool FileCopyToTryOverwrite(string pathSource, string pathDest, int countTry, int secondsWait)
         {
-            for (int i = 0; i < Math.Max(1, countTry); i++)
+            for (int i = 1; ; i++)
             {
                 try
                 {
@@ -159,11 +159,14 @@ namespace PELBETOR.Gas
                 }
                 catch (Exception ex)
                 {
-                    if (i == countTry - 1) LogException(ex, pathSource, pathDest);
-                    else Thread.Sleep(secondsWait * 1000);
+                    if (i >= countTry)
+                    {
+                        LogException(ex, pathSource, pathDest);
+                        return false;
+                    }
+                    Thread.Sleep(secondsWait * 1000);
                 }
             }
-            return false;
         }
 
         public static string GetMD5Checksum(string pathFile)
