@@ -3,7 +3,6 @@ namespace PELBETOR.UpdaterNet
     using PELBETOR.Gas;
     using System;
     using System.IO;
-    using System.Linq;
     using System.Windows.Forms;
 
     /// <summary>
@@ -61,12 +60,14 @@ namespace PELBETOR.UpdaterNet
             var pathExe = CommonMethod.CombinePath(CommonVar.PathDirExeRunning, CommonVar.NameExeRunning);
             var dbApp = new CommonPgDbApp(pathExe);
             var isUpdated = false;
-            dbApp.ListFile.Where(x => !CommonMethod.EqualsIgnoreCase(x.md5checksum, CommonMethod.GetMD5Checksum(CommonMethod.CombinePath(CommonVar.PathDirExeRunning, x.name)))).ToList().ForEach(x =>
+            dbApp.ListFile.ForEach(x =>
             {
+                var pathFile = CommonMethod.CombinePath(CommonVar.PathDirExeRunning, x.name);
+                if (CommonMethod.EqualsIgnoreCase(x.md5checksum, CommonMethod.GetMD5Checksum(pathFile))) return;
                 var pathTemp = CommonMethod.CombinePath(Path.GetTempPath(), "PELBETOR", "Update", CommonVar.NameExeRunning, x.name);
                 CommonMethod.CreateDirAndWarnForce(CommonMethod.GetDirectoryName(pathTemp));
                 File.WriteAllBytes(pathTemp, dbApp.GetLargeObjectAppDb(Convert.ToInt32(x.noid)));
-                isUpdated |= CommonMethod.FileCopyToTryOverwrite(pathTemp, CommonMethod.CombinePath(CommonVar.PathDirExeRunning, x.name), 3, 1);
+                isUpdated |= CommonMethod.FileCopyToTryOverwrite(pathTemp, pathFile, 3, 1);
             });
             return isUpdated;
         }
