@@ -745,7 +745,7 @@ namespace PELBETOR.Gas
                     String sSQL = CommonMethod.ToTFormat(@"SELECT * FROM public.module WHERE UPPER(run)=UPPER({0});", CommonMethod.ToTPgVar(NameExe));
                     DataTable dtOld = GetDataTable(sSQL, v_PGDatabase.AppDb);
                     List<EModule> lstOld = CommonMethod.ToListEntityOnGas<EModule>(dtOld);
-                    if (lstOld != null && lstOld.Any())
+                    if (lstOld != null)
                     {
                         sSQL = "";
                         //Insert Update Delete
@@ -789,7 +789,7 @@ namespace PELBETOR.Gas
                                                             , CommonMethod.ToTPgVar(x.folder)
                                                             , CommonMethod.ToTPgVar(x.version)//Phiên bản hiện tại là phiên bản mới nhất
                                                             , CommonMethod.ToTPgVar(x.version_file)
-                                                            , x.noid
+                                                            , Convert.ToInt32(x.noid)
                                                             , CommonMethod.ToTPgVar(x.run)
                                                             , CommonMethod.ToTPgVar(x.md5checksum)
                                                             );
@@ -803,7 +803,7 @@ namespace PELBETOR.Gas
                                 sSQL += CommonMethod.ToTFormat(" WHERE UPPER(run)=UPPER({0}) ", CommonMethod.ToTPgVar(NameExe));
                                 sSQL += CommonMethod.ToTFormat("     AND UPPER(name)=UPPER({0}) ", CommonMethod.ToTPgVar(x.name));
                                 sSQL += CommonMethod.ToTFormat("     AND UPPER(md5checksum)=UPPER({0}) ", CommonMethod.ToTPgVar(x.md5checksum));
-                                sSQL += CommonMethod.ToTFormat("     AND noid={0} ", x.noid);
+                                sSQL += CommonMethod.ToTFormat("     AND noid={0} ", Convert.ToInt32(x.noid));
                                 sSQL += " ;";
                             });
                         }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -80,13 +81,23 @@ namespace PELBETOR.Gas.Tests
             app.SyncDbFile(pathExe);
             app.SyncDbFile(WriteFile("a.dll", 100, 5));
             app.SyncDbFile(WriteFile("b.txt", 100, 6));
-            app.ResetVertionModule(null);
-            Assert.Equal("0", app.GetString("SELECT count(*) FROM public.module", v_PGDatabase.AppDb));
-            app.ExecuteSQL("INSERT INTO public.module(name, run, noid) VALUES ('old.dll', 'PrinterSmartOut.exe', 0);", v_PGDatabase.AppDb);
-            // without the main exe's file version, its stored assembly gives it
-            app.ExecuteSQL("UPDATE public.module_buffer SET content = regexp_replace(content, '\"version_file\":\"[^\"]*\"', '\"version_file\":\"\"', 'g');", v_PGDatabase.AppDb);
+            var culture = CultureInfo.CurrentCulture;
+            // a Vietnamese regional format writes decimals with a comma
+            CultureInfo.CurrentCulture = new CultureInfo("vi-VN");
+            try
+            {
+                app.ResetVertionModule(null);
+                Assert.Equal("3", app.GetString("SELECT count(*) FROM public.module", v_PGDatabase.AppDb));
+                app.ExecuteSQL("INSERT INTO public.module(name, run, noid) VALUES ('old.dll', 'PrinterSmartOut.exe', 0);", v_PGDatabase.AppDb);
+                // without the main exe's file version, its stored assembly gives it
+                app.ExecuteSQL("UPDATE public.module_buffer SET content = regexp_replace(content, '\"version_file\":\"[^\"]*\"', '\"version_file\":\"\"', 'g');", v_PGDatabase.AppDb);
 
-            app.ResetVertionModule(new List<string> { "B.TXT" });
+                app.ResetVertionModule(new List<string> { "B.TXT" });
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             var version = CommonMethod.GetVersionStringFile(pathExe);
             Assert.NotEqual("", version);
