@@ -168,6 +168,7 @@ namespace PELBETOR.Gas
                     {
                         CommonMethod.FileCopyToTryOverwrite(x, 
                             CommonMethod.CombinePath(CommonVar.PathDirExeRunning, CommonMethod.GetFileName(x)), 1, 1);
+                        result.Add(x);
                     }
                 });
             }

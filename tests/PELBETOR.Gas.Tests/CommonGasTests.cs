@@ -150,9 +150,10 @@ namespace PELBETOR.Gas.Tests
             var args = new ResolveEventArgs("ResolveMe, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null");
             try
             {
-                Assert.Empty(CommonGas.FindAssemblyByResolveEventArgs(args));
+                var pathDownloaded = Path.Combine(Path.GetTempPath(), "ResolveError", CommonVar.NameExeRunning, "ResolveMe.dll");
+                Assert.Equal(new[] { pathDownloaded }, CommonGas.FindAssemblyByResolveEventArgs(args));
                 Assert.Equal("dll", File.ReadAllText(pathBeside));
-                Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "ResolveError", CommonVar.NameExeRunning, "ResolveMe.dll")));
+                Assert.True(File.Exists(pathDownloaded));
 
                 server.Stop();
 
