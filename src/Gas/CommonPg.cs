@@ -204,6 +204,11 @@ namespace PELBETOR.Gas
         string PathMono_Security_dll = "";
 
         /// <summary>
+        /// Các file đã nạp vào AppDomain.CurrentDomain, mỗi file chỉ đọc và nạp một lần
+        /// </summary>
+        static List<string> lsFileLoaded = new List<string>();
+
+        /// <summary>
         /// Khởi tạo thư viện từ file xml cấu hình
         /// </summary>
         /// <param name="pathExeXml">Đường dẫn file xml chứa Name Entry</param>
@@ -288,7 +293,11 @@ namespace PELBETOR.Gas
                         {
                             try
                             {
-                                AppDomain.CurrentDomain.Load(File.ReadAllBytes(file));
+                                if (!lsFileLoaded.Contains(file))
+                                {
+                                    AppDomain.CurrentDomain.Load(File.ReadAllBytes(file));
+                                    lsFileLoaded.Add(file);
+                                }
                             }
                             catch { }
                         }
@@ -314,7 +323,11 @@ namespace PELBETOR.Gas
                         {
                             try
                             {
-                                AppDomain.CurrentDomain.Load(File.ReadAllBytes(file));
+                                if (!lsFileLoaded.Contains(file))
+                                {
+                                    AppDomain.CurrentDomain.Load(File.ReadAllBytes(file));
+                                    lsFileLoaded.Add(file);
+                                }
                             }
                             catch { }
                         }
@@ -341,7 +354,11 @@ namespace PELBETOR.Gas
             {
                 try
                 {
-                    AppDomain.CurrentDomain.Load(File.ReadAllBytes(PathMono_Security_dll));
+                    if (!lsFileLoaded.Contains(PathMono_Security_dll))
+                    {
+                        AppDomain.CurrentDomain.Load(File.ReadAllBytes(PathMono_Security_dll));
+                        lsFileLoaded.Add(PathMono_Security_dll);
+                    }
                 }
                 catch { }
             }

@@ -42,6 +42,21 @@ namespace PELBETOR.Gas.Tests
 
             pg.ExecuteSQL("DROP DATABASE gaspg_other", v_PGDatabase.NoneDb);
             Assert.False(pg.CheckConnectDb("gaspg_other"));
+
+            // Mono.Security.dll beside the loaded Npgsql.dll is read and loaded once, not at each query or CommonPg
+            var pathMonoSecurity = Path.Combine(Path.GetTempPath(), "PELBETOR", "LoadNpgsql", "Mono.Security.dll");
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "Mono.Security.dll"), pathMonoSecurity, true);
+            try
+            {
+                pg = Pg.Connect("gaspg");
+                var countAssembly = AppDomain.CurrentDomain.GetAssemblies().Length;
+                Assert.Equal("7", Pg.Connect("gaspg").GetString("SELECT id FROM t", v_PGDatabase.AppDb));
+                Assert.Equal(countAssembly, AppDomain.CurrentDomain.GetAssemblies().Length);
+            }
+            finally
+            {
+                File.Delete(pathMonoSecurity);
+            }
         }
 
         [Fact]
