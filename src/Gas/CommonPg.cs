@@ -209,6 +209,17 @@ namespace PELBETOR.Gas
         static List<string> lsFileLoaded = new List<string>();
 
         /// <summary>
+        /// Nạp file vào AppDomain.CurrentDomain khi chưa nạp
+        /// </summary>
+        /// <param name="pathFile">Đường dẫn file dll</param>
+        static void LoadAssemblyOnce(string pathFile)
+        {
+            if (lsFileLoaded.Contains(pathFile)) return;
+            AppDomain.CurrentDomain.Load(File.ReadAllBytes(pathFile));
+            lsFileLoaded.Add(pathFile);
+        }
+
+        /// <summary>
         /// Khởi tạo thư viện từ file xml cấu hình
         /// </summary>
         /// <param name="pathExeXml">Đường dẫn file xml chứa Name Entry</param>
@@ -293,11 +304,7 @@ namespace PELBETOR.Gas
                         {
                             try
                             {
-                                if (!lsFileLoaded.Contains(file))
-                                {
-                                    AppDomain.CurrentDomain.Load(File.ReadAllBytes(file));
-                                    lsFileLoaded.Add(file);
-                                }
+                                LoadAssemblyOnce(file);
                             }
                             catch { }
                         }
@@ -323,11 +330,7 @@ namespace PELBETOR.Gas
                         {
                             try
                             {
-                                if (!lsFileLoaded.Contains(file))
-                                {
-                                    AppDomain.CurrentDomain.Load(File.ReadAllBytes(file));
-                                    lsFileLoaded.Add(file);
-                                }
+                                LoadAssemblyOnce(file);
                             }
                             catch { }
                         }
@@ -354,11 +357,7 @@ namespace PELBETOR.Gas
             {
                 try
                 {
-                    if (!lsFileLoaded.Contains(PathMono_Security_dll))
-                    {
-                        AppDomain.CurrentDomain.Load(File.ReadAllBytes(PathMono_Security_dll));
-                        lsFileLoaded.Add(PathMono_Security_dll);
-                    }
+                    LoadAssemblyOnce(PathMono_Security_dll);
                 }
                 catch { }
             }
