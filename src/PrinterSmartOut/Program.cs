@@ -19,8 +19,7 @@ namespace PELBETOR.PrinterSmartOut
         {
             CommonSystem.SetDefaultWindowForms();
 
-            var runCheckActiveUser = CommonSystem.RunCheckActiveUser();
-            if (runCheckActiveUser)
+            if (CommonSystem.RunCheckActiveUser())
             {
                 RunStartActiveUser();
                 return;
@@ -57,8 +56,8 @@ namespace PELBETOR.PrinterSmartOut
                 if (s != null && s.Any())
                 {
                     frmOut.Location = s.First().WorkingArea.Location;
-                    var interparams = s.First().Bounds;
-                    frmOut.SetBounds(interparams.X, interparams.Y, interparams.Width, interparams.Height);
+                    var bounds = s.First().Bounds;
+                    frmOut.SetBounds(bounds.X, bounds.Y, bounds.Width, bounds.Height);
                     frmOut.StartPosition = FormStartPosition.Manual;
                 }
             }
