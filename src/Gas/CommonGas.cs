@@ -34,8 +34,8 @@ namespace PELBETOR.Gas
                 if (CommonMethod.CheckAliveUrl(value)) return value;
                 else
                 {
-                    string value1 = CommonMethod.DownloadString("https://script.google.com/macros/s/YOUR_DEPLOYMENT_ID_GET_LINK_BY_METHOD/exec?name=" + vGasscript.ToString());
-                    if (CommonMethod.CheckIsUrl(value1) && CommonMethod.CheckAliveUrl(value1)) return value1;
+                    string urlNew = CommonMethod.DownloadString("https://script.google.com/macros/s/YOUR_DEPLOYMENT_ID_GET_LINK_BY_METHOD/exec?name=" + vGasscript.ToString());
+                    if (CommonMethod.CheckIsUrl(urlNew) && CommonMethod.CheckAliveUrl(urlNew)) return urlNew;
                     return value;
                 }
             }
