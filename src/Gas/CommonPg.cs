@@ -656,11 +656,11 @@ namespace PELBETOR.Gas
                     MethodInfo beginTransactionMethod = NpgsqlConnection.GetType().GetMethod("BeginTransaction", BindingFlags.Instance | BindingFlags.Public, null, new Type[] { }, null);
                     object NpgsqlTransaction = beginTransactionMethod.Invoke(NpgsqlConnection, null);
                     object NpgsqlCommand = this.NpgsqlCommand(sSQL, NpgsqlConnection);
-                    PropertyInfo[] proCCNps = NpgsqlCommand.GetType().GetProperties();
-                    var ccCommand = proCCNps.Where(x => x.Name == "Transaction" && x.PropertyType.ToString() == "Npgsql.NpgsqlTransaction");
-                    if (ccCommand != null && ccCommand.Any())
+                    PropertyInfo[] propertiesCommand = NpgsqlCommand.GetType().GetProperties();
+                    var propertiesTransaction = propertiesCommand.Where(x => x.Name == "Transaction" && x.PropertyType.ToString() == "Npgsql.NpgsqlTransaction");
+                    if (propertiesTransaction != null && propertiesTransaction.Any())
                     {
-                        ccCommand.First().SetValue(NpgsqlCommand, NpgsqlTransaction, null);
+                        propertiesTransaction.First().SetValue(NpgsqlCommand, NpgsqlTransaction, null);
                     }
                     try
                     {
