@@ -69,7 +69,7 @@ namespace PELBETOR.Gas
             }
             catch (Exception e)
             {
-                return e.Message.ToString();
+                return e.Message;
             }
         }
 
@@ -273,7 +273,7 @@ namespace PELBETOR.Gas
                 && CommonMethod.ToTUpper(line ?? "").Contains(CommonMethod.ToTUpper("\"" + nameEntry + "\"")));
             if (lsEntry != null && lsEntry.Any())
             {
-                sValue = lsEntry.First().TrimStart().TrimStart();
+                sValue = lsEntry.First().TrimStart();
                 sValue = CommonMethod.ReplaceIgnoreCase(sValue, startEntry, "");
                 sValue = CommonMethod.ReplaceIgnoreCase(sValue, endEntry, "");
                 sValue = CommonMethod.ReplaceIgnoreCase(sValue, "\"", "");
@@ -300,14 +300,11 @@ namespace PELBETOR.Gas
                 {
                     if (File.Exists(file))
                     {
-                        if (File.Exists(file))
+                        try
                         {
-                            try
-                            {
-                                LoadAssemblyOnce(file);
-                            }
-                            catch { }
+                            LoadAssemblyOnce(file);
                         }
+                        catch { }
                     }
                     else
                     {
@@ -323,8 +320,8 @@ namespace PELBETOR.Gas
                         catch { }
                         if (!File.Exists(file))
                         {
-                            EGasFile eGasFile2Copy = CommonGas.GetFileInFolder(Path.GetFileName(file), "HosAllReferencesDll");
-                            string resultPath = CommonMethod.CheckAndDownloadFile(file, eGasFile2Copy);
+                            EGasFile eGasFile2Copy = CommonGas.GetFileInFolder(Path.GetFileName(file), v_GasFolder.HosAllReferencesDll);
+                            CommonMethod.CheckAndDownloadFile(file, eGasFile2Copy);
                         }
                         if (File.Exists(file))
                         {
