@@ -77,12 +77,10 @@ namespace PELBETOR.Gas
             {
                 if (CanConnectPgDbApp == false) return false;
                 //Kiểm tra CAN TREO trước, tránh luân chuyển qua lại liên tục
-                Boolean CanConnectNoDb = CheckConnectNoDb();
-                if (CanConnectNoDb == false) return false;
+                if (CheckConnectNoDb() == false) return false;
 
                 //Trường hợp Database không tồn tại thì phải vào trong Database là none sau đó mới tạo database
-                Boolean ExistsDb = this.ExistsDb();
-                if (ExistsDb) return true;
+                if (this.ExistsDb()) return true;
                 String sSQL = CommonMethod.ToTFormat(@"CREATE DATABASE ""{0}"" "
                                             , DataBase_app.ToLower()
                                             );
