@@ -320,8 +320,7 @@ namespace PELBETOR.Gas
                         catch { }
                         if (!File.Exists(file))
                         {
-                            EGasFile eGasFile2Copy = CommonGas.GetFileInFolder(Path.GetFileName(file), v_GasFolder.HosAllReferencesDll);
-                            CommonMethod.CheckAndDownloadFile(file, eGasFile2Copy);
+                            CommonMethod.CheckAndDownloadFile(file, null);
                         }
                         if (File.Exists(file))
                         {
